@@ -16,8 +16,8 @@ namespace CameraLibrary
     public class WowzaControler
     {
 
-        //ip wowza server   ONLINE    
-        private static string ipOfWowzaServer = "192.168.93.66";
+        //ip wowza server   ONLINE; WOWZA_HOST names another host
+        private static string ipOfWowzaServer = Environment.GetEnvironmentVariable("WOWZA_HOST") ?? "192.168.93.66";
         //ip media server   ONLINE   
         private static string ipOfMediaServer = "192.168.93.48";
         private static int rtspServerPort = 1213;

@@ -29,8 +29,8 @@ namespace CameraLibrary.Database
             connection = value;
         }
 
-        //Default values
-        private static string ip = "192.168.100.129";
+        //Default values; ORACLE_DB_HOST names another host
+        private static string ip = Environment.GetEnvironmentVariable("ORACLE_DB_HOST") ?? "192.168.100.129";
         /// <summary>
         /// Static defaults are read by GetConnectionString each time a connection is made.
         /// </summary>

@@ -22,9 +22,17 @@ namespace CameraLibrary.Tests
             var from = new IPEndPoint(IPAddress.Any, 0);
             Assert.Equal("MSv3,name," + ip + ",3,START", Encoding.ASCII.GetString(listener.Receive(ref from)));
 
+            // The tick resets the count after sending, so the next interval is counted after it.
+            System.Threading.Thread.Sleep(300);
             heartbeat.addVersionNumber("1.2.3");
             heartbeat.addPacket();
-            Assert.Equal("MSv3,name," + ip + ",1,1.2.3", Encoding.ASCII.GetString(listener.Receive(ref from)));
+            string report;
+            do
+            {
+                // A late timer can still send the earlier interval's report first.
+                report = Encoding.ASCII.GetString(listener.Receive(ref from));
+            } while (report.EndsWith(",0.0.0.0"));
+            Assert.Equal("MSv3,name," + ip + ",1,1.2.3", report);
         }
     }
 }

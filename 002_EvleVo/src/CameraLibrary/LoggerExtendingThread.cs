@@ -39,7 +39,7 @@ namespace CameraLibrary
             serverUrl = Dns.GetHostByName(localHost).AddressList[0].ToString();
         }
 
-        private void Log(String logMessage, TextWriter txtWriter, LogType logType = LogType.Normal)
+        private void Log(String logMessage, TextWriter txtWriter, LogType logType = LogType.UNSPECIFIED)
         {
             try
             {

@@ -5,7 +5,7 @@ namespace EvleVo
     /// <summary>
     /// Application class with no added behaviour.
     /// </summary>
-    public class App : Application
+    public partial class App : Application
     {
     }
 }

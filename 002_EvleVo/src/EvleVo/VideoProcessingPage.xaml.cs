@@ -85,7 +85,6 @@ namespace EvleVo
         public delegate RoutedEventHandler calendarEvent();
 
         public DateTime ExportDate { get => exportDate; set => exportDate = value; }
-        public KeyEventHandler PreviewKeyDown { get; private set; }
         /// <summary>
         /// A pin belongs to the export date when its local-zone date equals the date part of
         /// ExportDate. Subtracting TimeOfDay from each side compares midnights.

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 using Newtonsoft.Json.Linq;
 
-using StreamaxAPI = CameraLibrary.Streamax.StreamaxAPI;
+using StreamaxAPI = StreamaxClient.StreamaxAPI;
 
 namespace StreamaxClient {
 	//Timeline used to select from fileActual files. Implemented as a Control

@@ -468,7 +468,7 @@ namespace StreamaxClient
             {
                 // When no handler is given, the exception is rethrown through throw e, which
                 // resets its stack trace.
-                onFail ??= new Func<Exception, T>(RethrowException);
+                onFail ??= new Func<Exception, T>(RethrowException<T>);
 
                 var (obj, handle) = SendJSONCommand(key, param);
 

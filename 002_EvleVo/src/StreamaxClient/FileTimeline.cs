@@ -630,10 +630,9 @@ namespace StreamaxClient {
 			}
 
 			public int GetHashCode(FileSegment obj) {
-				// The struct hash is used, so only segments that are identical in every field land
-				// in the same bucket and reach Equals. Near-duplicates with different times are
-				// usually not merged.
-				return obj.GetHashCode();
+				// Segments within 5 s of each other must share a bucket to reach Equals, so only
+				// the channel is hashed.
+				return obj.channelNumber.GetHashCode();
 			}
 		}
 

@@ -102,7 +102,7 @@ namespace EvleVo
             var startInfo = new ProcessStartInfo
             {
                 FileName = File.Exists(ffmpeg) ? ffmpeg : "ffmpeg",
-                Arguments = "-y -i \"" + video.Name + "\" -vf subtitles=" + subtitles + ".srt \"" + video.FullName + "\"",
+                Arguments = "-y -i \"" + FinalFileName + "\" -vf subtitles=" + subtitles + ".srt -f mp4 \"" + video.FullName + "\"",
                 WorkingDirectory = TempPath,
                 UseShellExecute = false,
                 CreateNoWindow = true,

@@ -18,11 +18,19 @@ namespace EvleVo.Tests
             Logger.Instance.LogMessage(message);
 
             string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Jalvavex Offline Reader_log_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
-            for (int i = 0; i < 50 && !(File.Exists(file) && File.ReadAllText(file).Contains(message)); i++)
+            Func<string> read = () =>
+            {
+                // The logger thread may have the file open for appending.
+                using (var reader = new StreamReader(new FileStream(file, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    return reader.ReadToEnd();
+                }
+            };
+            for (int i = 0; i < 50 && !read().Contains(message); i++)
             {
                 Thread.Sleep(100);
             }
-            Assert.Contains("[Unspecified] " + message, File.ReadAllText(file));
+            Assert.Contains("[Unspecified] " + message, read());
         }
 
         [Fact]

@@ -52,7 +52,7 @@ namespace EvleVo
 
         private void Log(string message)
         {
-            Logger.Instance.AsyncLogMessage(message);
+            Logger.Instance.LogMessage(message);
         }
 
         private static async Task WaitUntil(Func<bool> finished, string what)

@@ -58,7 +58,18 @@ namespace EvleVo.Tests
         {
             var player = Open(RecorderDisk.Make((0, Day.AddHours(9), Day.AddHours(9.5)), (1, Day.AddHours(9), Day.AddHours(9.5))));
 
-            player.PlayStart(new uint[] { 0, 1 }, Day.AddHours(9.1), new IntPtr[] { IntPtr.Zero, IntPtr.Zero });
+            var console = Console.Out;
+            var reply = new StringWriter();
+            Console.SetOut(reply);
+            try
+            {
+                player.PlayStart(new uint[] { 0, 1 }, Day.AddHours(9.1), new IntPtr[] { IntPtr.Zero, IntPtr.Zero });
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Contains("\"ERRORCODE\": 0", reply.ToString());
             player.SetPause(true);
             player.SetPause(false);
         }

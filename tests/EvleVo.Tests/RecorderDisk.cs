@@ -47,9 +47,10 @@ namespace EvleVo.Tests
                 bool keyFrame = frame.Skip(4).Take(1).Any(b => (b & 0x1F) == 7);
                 var extension = new byte[keyFrame ? 24 : 8];
                 if (keyFrame) extension[19] = Fps;
-                Write(stream, channel, keyFrame ? (byte)'2' : (byte)'3', extension, frame);
                 // Audio carries 4 bytes before its data, counted in its length.
                 Write(stream, channel, (byte)'4', new byte[0], new byte[4].Concat(Audio).ToArray());
+                // The recording ends with a video frame, so the last message ends the input.
+                Write(stream, channel, keyFrame ? (byte)'2' : (byte)'3', extension, frame);
             }
             return stream.ToArray();
         }

@@ -100,7 +100,7 @@ namespace StreamaxClient.VideoConverter
 
 						// The length check stops parsing before a message that would run past the
 						// end of the input.
-						if (patternIndex + msgL + newDownloadBuffer[patternIndex + 8] + 16 >= newDownloadBuffer.Length)
+						if (patternIndex + msgL + newDownloadBuffer[patternIndex + 9] * 256 + newDownloadBuffer[patternIndex + 8] + 12 > newDownloadBuffer.Length)
 						{
 							break;
 						}

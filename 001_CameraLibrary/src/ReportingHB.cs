@@ -63,9 +63,9 @@ namespace CameraLibrary
         //Send a message over UDP.    
         private void UDPReport(string message)
         {
-            // A new client is opened for every report; Close runs only on success, so after a
-            // failed send the client is left to be collected.
-            UdpClient udpClient = new UdpClient();
+            // A new client is opened for every report and closed when the report is done,
+            // whether the send succeeded or not.
+            using UdpClient udpClient = new UdpClient();
             try
             {
                 udpClient.Connect(daemonServer, daemonPort);
@@ -86,6 +86,10 @@ namespace CameraLibrary
         /// </summary>
         private void secondsTimerTickHandler(object sender, EventArgs e)
         {
+            // The count is taken and reset in one step, so a packet added during a tick is
+            // counted in the next report. Counter reset makes each report a per-interval count,
+            // e.g. 40 addPacket calls in a 1-second interval report 40.
+            int counter = System.Threading.Interlocked.Exchange(ref this.counter, 0);
             if (firstReport)
             {
                 UDPReport("MSv3" + "," + serverName + "," + ip + "," + counter + "," + "START");
@@ -97,18 +101,13 @@ namespace CameraLibrary
                 UDPReport("MSv3" + "," + serverName + "," + ip + "," + counter + "," + version);
                 Logger.ConsoleLog(Module.CAMERA_LIBRARY, LogType.DIAGNOSTIC, "MSv3" + "," + serverName + "," + ip + "," + counter + "," + version, TypeOfText.NORMAL);
             }
-
-            // Counter reset makes each report a per-interval count, e.g. 40 addPacket calls in a
-            // 1-second interval report 40. The increment and the reset are not synchronized with
-            // the timer thread, so a packet counted during a tick can be lost.
-            counter = 0;
         }
 
         #region Timer Loop
 
         public void addPacket()
         {
-            counter++;
+            System.Threading.Interlocked.Increment(ref counter);
         }
 
         public void addVersionNumber(string appVersion)

@@ -178,6 +178,7 @@ namespace CameraLibrary
                     {
                         System.Console.WriteLine("exception");
                         System.Console.WriteLine(e.Message);
+                        wowzaResponse = null;
                     }
                     System.Console.WriteLine("CONNECTING APPLICATION PROCESSED");
                     break;
@@ -571,13 +572,11 @@ namespace CameraLibrary
                 request.PreAuthenticate=true;
                 request.Credentials = myCredentialCache;
                 // The body must be fully written before this call; AddJsonToRequest writes it
-                // through GetRequestStream, so headers set here after that point may not take
-                // effect for requests that carry a body.
-                WebResponse myWebResponse = await myWebRequest.GetResponseAsync();
-                Stream responseStream = myWebResponse.GetResponseStream();
-                // Encoding.Default is the machine's ANSI code page, so characters outside it in
-                // the server's reply may be decoded differently from what was sent.
-                StreamReader myStreamReader = new StreamReader(responseStream, Encoding.Default);
+                // through GetRequestStream, and the request goes out with these headers here.
+                using WebResponse myWebResponse = await myWebRequest.GetResponseAsync();
+                using Stream responseStream = myWebResponse.GetResponseStream();
+                // The server's reply is JSON in UTF-8.
+                using StreamReader myStreamReader = new StreamReader(responseStream, Encoding.UTF8);
                 string wowzaResponse = myStreamReader.ReadToEnd();
                 // Close the response.
                 responseStream.Close();
@@ -587,6 +586,8 @@ namespace CameraLibrary
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                // An error status comes with its own response, released here.
+                (e as WebException)?.Response?.Close();
                 return null;
             }
         }
@@ -612,10 +613,8 @@ namespace CameraLibrary
         {
             try
             {
-                // Encoding.ASCII turns every non-ASCII character into '?', so an application,
-                // stream name or uri with accented letters reaches the server altered, even though
-                // the header says UTF-8.
-                byte[] bytes = Encoding.ASCII.GetBytes(json);
+                // The body is sent in UTF-8, as the header says.
+                byte[] bytes = Encoding.UTF8.GetBytes(json);
                 using (Stream os = request.GetRequestStream())
                 {
                     os.Write(bytes, 0, bytes.Length);

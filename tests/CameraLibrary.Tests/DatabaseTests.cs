@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using CameraLibrary.Database;
 using CameraLibrary.Database.DatabaseObjects;
 using Oracle.ManagedDataAccess.Client;
@@ -12,7 +16,7 @@ namespace CameraLibrary.Tests
     public class DatabaseTests
     {
         [Fact]
-        public void FailedConnectionIsLoggedAndTheCallersListComesBack()
+        public async Task FailedConnectionIsLoggedAndTheCallersListComesBack()
         {
             // Nothing listens on this host's Oracle port, so the connection fails.
             Environment.SetEnvironmentVariable("ORACLE_DB_HOST", "127.0.0.1");
@@ -25,6 +29,23 @@ namespace CameraLibrary.Tests
             Assert.Equal("R1", Assert.Single(result).RECORDERID);
             string log = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Logs", "log_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt"));
             Assert.Contains("[CAMERA_LIBRARY] [DATABASE] Failed to connect to the databse", log);
+
+            // The next call connects again, now that something listens.
+            var listener = new TcpListener(IPAddress.Loopback, 1521);
+            listener.Start();
+            var attempt = listener.AcceptTcpClientAsync();
+            var call = Task.Run(() => requester.ExecuteCommand(DatabaseProcedureName.CHECK_CLIENTREQUESTS, new object[] { null, "LIVE" }, own));
+            Assert.Same(attempt, await Task.WhenAny(attempt, Task.Delay(20000)));
+            (await attempt).Close();
+            listener.Stop();
+            Assert.Same(own, await call);
+        }
+
+        [Fact]
+        public void AnAlarmRowEnumeratesAsItself()
+        {
+            var alarm = new AlarmsWithoutVideo { Dvreventid = 7 };
+            Assert.Same(alarm, Assert.Single(alarm.Cast<object>()));
         }
 
         [Fact]

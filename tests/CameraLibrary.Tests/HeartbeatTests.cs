@@ -22,7 +22,7 @@ namespace CameraLibrary.Tests
             var from = new IPEndPoint(IPAddress.Any, 0);
             Assert.Equal("MSv3,name," + ip + ",3,START", Encoding.ASCII.GetString(listener.Receive(ref from)));
 
-            // The tick resets the count after sending, so the next interval is counted after it.
+            // The tick resets the count, so the next interval is counted after it.
             System.Threading.Thread.Sleep(300);
             heartbeat.addVersionNumber("1.2.3");
             heartbeat.addPacket();

@@ -24,8 +24,8 @@ namespace CameraLibrary.Tests
             Assert.NotEqual("error", wowza.SendRequestToWowza(Operation.DISCONNECT_STREAM, "fleet", "cam1"));
             Assert.Equal("error", wowza.SendRequestToWowza(Operation.DISCONNECT_STREAM, "fleet", "cam1"));
 
-            Assert.NotEqual("error", wowza.SendRequestToWowza(Operation.UPDATE_STREAM, "fleet", "cam1", "rtsp://127.0.0.1/cam2"));
-            Assert.Contains("rtsp://127.0.0.1/cam2", wowza.SendRequestToWowza(Operation.GET_STREAM, "fleet", "cam1"));
+            Assert.NotEqual("error", wowza.SendRequestToWowza(Operation.UPDATE_STREAM, "fleet", "cam1", "rtsp://127.0.0.1/caméra2"));
+            Assert.Contains("rtsp://127.0.0.1/caméra2", wowza.SendRequestToWowza(Operation.GET_STREAM, "fleet", "cam1"));
             Assert.NotEqual("error", wowza.SendRequestToWowza(Operation.REMOVE_STREAM, "fleet", "cam1"));
             Assert.False(wowza.CheckIfStreamExists(wowza.SendRequestToWowza(Operation.GET_STREAM_LIST, "fleet"), "cam1"));
             Assert.Equal("error", wowza.SendRequestToWowza(Operation.GET_STREAM, "fleet", "cam1"));

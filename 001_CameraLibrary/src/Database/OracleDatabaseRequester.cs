@@ -37,10 +37,11 @@ namespace CameraLibrary.Database
         private static string port = "1521";
         private static string sid = "orclgps";
         /// <summary>
-        /// The user ID and password are sent inside the connection string.
+        /// The user ID and password are sent inside the connection string; ORACLE_DB_USER and
+        /// ORACLE_DB_PASSWORD name other ones.
         /// </summary>
-        private static string login = "WEBSERVICE";
-        private static string password = "CHANGE_ME";
+        private static string login = Environment.GetEnvironmentVariable("ORACLE_DB_USER") ?? "WEBSERVICE";
+        private static string password = Environment.GetEnvironmentVariable("ORACLE_DB_PASSWORD") ?? "CHANGE_ME";
 
         
 
@@ -65,9 +66,8 @@ namespace CameraLibrary.Database
         }
         
         /// <summary>
-        /// Opens a new connection and stores it only if Open succeeds. On failure the connection is
-        /// closed, and the stored field keeps its previous value, which is null on the first
-        /// attempt.
+        /// Opens a new connection and stores it. On failure the connection is closed and stored
+        /// all the same, so the next call sees the Closed state and tries again.
         /// </summary>
         private void ConnectToDatabase()
         {
@@ -87,6 +87,7 @@ namespace CameraLibrary.Database
                 Logger.LogWrite(Module.CAMERA_LIBRARY, LogType.DATABASE, "Failed to connect to the databse" + e.Message + Environment.NewLine + e.StackTrace);
                 // Close on a connection that never opened is allowed and does not throw.
                 connection.Close();
+                setConnection(connection);
             }
         }
 
@@ -109,9 +110,7 @@ namespace CameraLibrary.Database
                 //Gets the directions of paramaters
                 ParameterDirection[] directionsOfParamatersForProcedure = GetDirectionForProcedure(procedureName, valuesForParamaters.Length);
 
-                // Reconnects only when the state is Closed. ConnectToDatabase sets the field only
-                // after a successful Open, so until one succeeds getConnection() returns null,
-                // this check throws, and the call ends in the catch block.
+                // Reconnects only when the state is Closed, as it is after a failed connect.
                 if (getConnection().State == ConnectionState.Closed)
                 {
                     ConnectToDatabase();
@@ -377,7 +376,8 @@ namespace CameraLibrary.Database
         /// </summary>
         /// <param name="procedureName">Name of the procedure.</param>
         /// <param name="valuesForParamaters">The values for paramaters.</param>
-        public void ExecuteCommand(string procedureName, object[] valuesForParamaters)
+        /// <returns>False when the call failed; the failure is logged.</returns>
+        public bool ExecuteCommand(string procedureName, object[] valuesForParamaters)
         {
             try
             {
@@ -410,7 +410,7 @@ namespace CameraLibrary.Database
 
                 //Executes procedure
                 getConnection().Execute(procedureName, param: oracleParamaters, commandType: CommandType.StoredProcedure);
-
+                return true;
             }
             catch (Exception e)
             {
@@ -420,7 +420,7 @@ namespace CameraLibrary.Database
                                                                          Environment.NewLine + e.Message + Environment.NewLine + e.StackTrace);
 
             }
-            
+            return false;
         }
 
 
@@ -450,7 +450,7 @@ namespace CameraLibrary.Database
                 }
 
                 //Creates the paramaters
-                var command = CreateOracleCommand(procedureName, parametersForProcedure, typesOfParamatersForProcedure, directionsOfParamatersForProcedure, valuesForParamaters);
+                using var command = CreateOracleCommand(procedureName, parametersForProcedure, typesOfParamatersForProcedure, directionsOfParamatersForProcedure, valuesForParamaters);
 
                 //Executes procedure
                 command.ExecuteNonQuery();
@@ -510,15 +510,16 @@ namespace CameraLibrary.Database
                 }
 
               
-                // This overload always sends a single Int32 input named nID, whatever the
-                // procedure name. The name tables are not consulted here.
-                var command = CreateOracleCommand(procedureName, new String[] {"nID"}, new OracleDbType[] {OracleDbType.Int32},
-                    new ParameterDirection[] {ParameterDirection.Input},new object[] { id });
+                // This overload always sends an Int32 return value named returnValue and a single
+                // Int32 input named nID, whatever the procedure name. The name tables are not
+                // consulted here.
+                using var command = CreateOracleCommand(procedureName, new String[] {"returnValue", "nID"}, new OracleDbType[] {OracleDbType.Int32, OracleDbType.Int32},
+                    new ParameterDirection[] {ParameterDirection.ReturnValue, ParameterDirection.Input},new object[] { null, id });
 
                 command.ExecuteNonQuery();
-                // bool.Parse accepts only "True" or "False" in any case. Any other text throws and
-                // leaves result false.
-                result = bool.Parse(command.Parameters["returnValue"].Value.ToString());
+                // The return value is a number; anything but 0 is true. A null or non-integral
+                // value throws and leaves result false.
+                result = int.Parse(command.Parameters["returnValue"].Value.ToString()) != 0;
                 Logger.LogWrite(Module.CAMERA_LIBRARY, LogType.DATABASE, "Succesfully executed procedure " + procedureName + " with parameters: " + id);
                 Logger.ConsoleLog(Module.CAMERA_LIBRARY, LogType.DATABASE, "Succesfully executed procedure " + procedureName + " with parameters: " +id, TypeOfText.NORMAL);
             }

@@ -21,15 +21,18 @@ namespace CameraLibrary.Database.DatabaseObjects {
         public string Reason { get => reason; set => reason = value; }
         public string Description { get => description; set => description = value; }
 
+        /// <summary>
+        /// Enumerating a row yields the row itself.
+        /// </summary>
         public IEnumerator GetEnumerator() {
-            return (IEnumerator)this;
+            return new object[] { this }.GetEnumerator();
         }
 
         /// <summary>
         /// Dates use a fixed MM/dd/yyyy HH:mm:ss pattern, so log text reads the same on every
         /// machine culture.
         /// </summary>
-        public string ToString() {
+        public override string ToString() {
             return "Event " + this.Dvreventid + " " + this.Startdate.ToString("MM/dd/yyyy HH:mm:ss") + "-" + this.Enddate.ToString("MM/dd/yyyy HH:mm:ss") + " reason:" + this.Reason + " Desc:" + this.Description;
         }
 

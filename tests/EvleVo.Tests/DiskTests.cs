@@ -54,6 +54,18 @@ namespace EvleVo.Tests
         }
 
         [Fact]
+        public void ACardTakenOutGivesNoChannels()
+        {
+            string folder = RecorderDisk.Make((0, Day.AddHours(9), Day.AddHours(9.5)));
+            var player = Open(folder);
+            Directory.Delete(folder, true);
+
+            // Playback cannot open the card again, and its old handle is closed.
+            Assert.Throws<ApplicationException>(() => player.PlayStart(new uint[] { 0 }, Day.AddHours(9.1), new IntPtr[] { IntPtr.Zero }));
+            Assert.Empty(player.getAvailableChannelsForTimeRange(Day.AddHours(9), Day.AddHours(10)));
+        }
+
+        [Fact]
         public void PlaybackStartsAndPauses()
         {
             var player = Open(RecorderDisk.Make((0, Day.AddHours(9), Day.AddHours(9.5)), (1, Day.AddHours(9), Day.AddHours(9.5))));

@@ -67,7 +67,8 @@ namespace EvleVo.Tests
         public async Task AFailedFfmpegRunFailsThePiece()
         {
             var manager = Manager();
-            player.convertToMP4(manager.TempPath, manager.TempPath, manager.FinalFileName);
+            // Nothing was backed up, so the converter has nothing to convert and says so.
+            Assert.Throws<ApplicationException>(() => player.convertToMP4(manager.TempPath, manager.TempPath, manager.FinalFileName));
             manager.FinalFileName += "_sub";
 
             await Assert.ThrowsAsync<InvalidOperationException>(() => manager.AddSubtitlesToVideo(new FileInfo(Path.Combine(manager.FinalPath, manager.FinalFileName)), Start, End, -4, NewYork));
@@ -85,6 +86,22 @@ namespace EvleVo.Tests
             Assert.Equal(RecorderDisk.VideoPayloads, File.ReadAllBytes(Path.Combine(output, Name.Replace(".mp4", "v.h264"))));
             Assert.True(File.Exists(Path.Combine(output, Name.Replace(".mp4", "a.h264"))));
             Assert.Equal(1, percentages.Last());
+        }
+
+        [Fact]
+        public async Task ARawExportOfARecordingCutShortKeepsItsFramesAndFails()
+        {
+            string disk = RecorderDisk.Make((0, Day.AddHours(9), Day.AddHours(9).AddMinutes(10)));
+            string recording = Directory.GetFiles(disk).Single();
+            // The recorder stopped in the middle of the next message's header.
+            File.WriteAllBytes(recording, File.ReadAllBytes(recording).Concat(new byte[] { 0, (byte)'3', (byte)'d', (byte)'c', 5, 0 }).ToArray());
+            var cutPlayer = new N9MDisk(disk, DiskTypeEnum.FS4).GetPlayer();
+            cutPlayer.GetSegmentsForDate(Day);
+            var manager = new MOVExportManager(cutPlayer, new FileSegment(0, Start, End, ""), output, Name, AppDomain.CurrentDomain.BaseDirectory);
+
+            await Assert.ThrowsAsync<IndexOutOfRangeException>(() => manager.StartExportRaw(manager.FinalPath));
+
+            Assert.Equal(RecorderDisk.VideoPayloads, File.ReadAllBytes(Path.Combine(output, Name.Replace(".mp4", "v.h264"))));
         }
 
         [Fact]

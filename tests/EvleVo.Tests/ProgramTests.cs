@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using VideoAPI.Converter;
 using Xunit;
@@ -16,6 +15,7 @@ namespace EvleVo.Tests
         {
             string message = "log test " + Guid.NewGuid();
             Logger.Instance.LogMessage(message);
+            Logger.Instance.Flush();
 
             string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Jalvavex Offline Reader_log_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
             Func<string> read = () =>
@@ -26,10 +26,6 @@ namespace EvleVo.Tests
                     return reader.ReadToEnd();
                 }
             };
-            for (int i = 0; i < 50 && !read().Contains(message); i++)
-            {
-                Thread.Sleep(100);
-            }
             Assert.Contains("[Unspecified] " + message, read());
         }
 

@@ -11,6 +11,7 @@ namespace EvleVo.Tests
         private class ClickableTimeline : FileTimeline
         {
             public void ClickAt(int x) => OnClick(new MouseEventArgs(MouseButtons.Left, 1, x, 5, 0));
+            public void Repaint(Graphics graphics, Rectangle part) => OnPaint(new PaintEventArgs(graphics, part));
         }
 
         private static readonly DateTime Day = new DateTime(2024, 7, 1);
@@ -36,7 +37,7 @@ namespace EvleVo.Tests
         [Fact]
         public void OnlyTheChannelsSegmentsAreDrawn()
         {
-            var timeline = new FileTimeline { Width = 240, Height = 20, WindowStart = Day, Channel = 1 };
+            var timeline = new ClickableTimeline { Width = 240, Height = 20, WindowStart = Day, Channel = 1 };
             timeline.FileSegments = new[]
             {
                 new FileSegment(0, Day.AddHours(2), Day.AddHours(4), "a"),
@@ -48,6 +49,14 @@ namespace EvleVo.Tests
 
                 Assert.Equal(ColorTranslator.FromHtml("#c4c4c4").ToArgb(), bitmap.GetPixel(130, 10).ToArgb());
                 Assert.NotEqual(ColorTranslator.FromHtml("#c4c4c4").ToArgb(), bitmap.GetPixel(30, 10).ToArgb());
+            }
+            // Repainting the right half draws the segment where it was.
+            using (var bitmap = new Bitmap(240, 20))
+            using (var graphics = Graphics.FromImage(bitmap))
+            {
+                timeline.Repaint(graphics, new Rectangle(120, 0, 120, 20));
+
+                Assert.Equal(ColorTranslator.FromHtml("#c4c4c4").ToArgb(), bitmap.GetPixel(130, 10).ToArgb());
             }
         }
 

@@ -34,12 +34,15 @@ namespace CameraLibrary
             // is seen.
             Terminate.Set();
             LoggingThread.Join();
+            HasNewItems.Dispose();
+            Terminate.Dispose();
+            Waiting.Dispose();
         }
 
         public void Flush()
         {
-            // Waiting is set only while the worker is idle between batches, so Flush blocks until
-            // the current batch has run.
+            // Waiting is set only while the worker is idle with an empty queue, so Flush blocks
+            // until every queued action has run.
             Waiting.WaitOne();
         }
 
@@ -49,9 +52,12 @@ namespace CameraLibrary
             {
                 try
                 {
-                    // Waiting is set again on every pass through the loop, which lets Flush return
-                    // once all queued work is done.
-                    Waiting.Set();
+                    // Waiting is set again once the queue is empty, which lets Flush return once all
+                    // queued work is done. Enqueue resets it under the same lock.
+                    lock (Queue)
+                    {
+                        if (Queue.Count == 0) Waiting.Set();
+                    }
                     if (
                         (
                             ManualResetEvent.WaitAny(
@@ -97,6 +103,7 @@ namespace CameraLibrary
             lock(Queue)
             {
                 Queue.Enqueue(actionToEnqueue);
+                Waiting.Reset();
             }
             HasNewItems.Set();
         }

@@ -82,7 +82,7 @@ namespace EvleVo
             timezones.Add(TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time"));
             timezones.Add(TimeZoneInfo.FindSystemTimeZoneById("Hawaiian Standard Time"));
             timezones.Add(TimeZoneInfo.FindSystemTimeZoneById("Alaskan Standard Time"));
-            timezones.Add(TimeZoneInfo.Local);
+            if (!timezones.Any(tz => tz.Id == TimeZoneInfo.Local.Id)) timezones.Add(TimeZoneInfo.Local);
             foreach(TimeZoneInfo tz in timezones)
             {
                 // Keeps only zones with a whole-hour base offset within ±12 hours. A local zone
@@ -136,7 +136,7 @@ namespace EvleVo
                 // indexing [0] throws the ArgumentOutOfRangeException handled below.
                 string diskletter = Regex.Matches(path, @"^([A-Z]:)\\$")[0].Groups[1].Value;
                 // Tries FS4 first, then FS5. When both fail, disk is null and the next line throws
-                // NullReferenceException, which is swallowed with no message.
+                // NullReferenceException, handled below.
                 var disk = CreateDisk(diskletter, DiskTypeEnum.FS4) ?? CreateDisk(diskletter, DiskTypeEnum.FS5);
                 VideoProcessingPage vpw = new VideoProcessingPage(disk.GetPlayer(),(TimeZoneInfo) timezoneCombo.SelectedItem, this.filepath, this.basedir);
                 vpw.Show();
@@ -144,11 +144,14 @@ namespace EvleVo
             }
             catch(Exception e)
             {
-                // The message is shown only for the not-a-drive-root case, which is recognized by
-                // the exception's ParamName "i". All other failures are silent.
+                // The not-a-drive-root case is recognized by the exception's ParamName "i".
                 if (e is ArgumentOutOfRangeException outOfRange && outOfRange.ParamName == "i")
                 {
                     MessageBox.Show("The folder you've selected is not an SD Card or Hard Drive");
+                }
+                else
+                {
+                    MessageBox.Show("The drive could not be opened: " + e.Message);
                 }
             }
         }

@@ -202,11 +202,10 @@ namespace EvleVo
                 Calendar.CalendarContr.BlackoutDates.Add(new CalendarDateRange(maxCalendarDate.AddDays(1), DateTime.MaxValue));
                 DateTime tmpDate = minCalendarDate;
                 // Every date between the first and last date with footage that has no footage
-                // itself is blacked out. The match uses month and day only, so dates a year apart
-                // count as the same day.
+                // itself is blacked out.
                 while (tmpDate < maxCalendarDate)
                 {
-                    var exists = availableDates.Any((d) => d.Month == tmpDate.Month && d.Day == tmpDate.Day);
+                    var exists = availableDates.Any((d) => d.Date == tmpDate.Date);
                     if (!exists)
                     {
                         Calendar.CalendarContr.BlackoutDates.Add(new CalendarDateRange(tmpDate, tmpDate));
@@ -409,18 +408,15 @@ namespace EvleVo
                 myList.Add(3);
                 myList.Add(4);
                 myList.Add(5);
-                // The screens are filled in channelPlacing order. A screen is shown only when both
-                // the loop index and the selected channel at the same position have footage now.
-                // Screens left over are collapsed below.
+                // The screens are filled in channelPlacing order. A screen is shown for each
+                // selected channel, in order, that has footage now. Screens left over are
+                // collapsed below.
                 myList.ForEach((chn) => //Find out to which screen put the camera, if there is footage for that time put it on.
                     {
 
                         if (channelPlacing.Count() > chnPlacingIter) {
                             Border cam = (Border)FindName("Cam" + channelPlacing[chnPlacingIter].ToString());
-                            // list[channelIterCheck] throws when fewer than six channels are
-                            // selected. The surrounding catch ends the pass, so the screens that
-                            // are still left over are not collapsed.
-                            if (camerasWithFootage.Contains(chn) && camerasWithFootage.Contains(list[channelIterCheck]))
+                            if (channelIterCheck < list.Count && camerasWithFootage.Contains(list[channelIterCheck]))
                             {
                                 cam.Visibility = Visibility.Visible;
 
@@ -864,11 +860,17 @@ namespace EvleVo
             // 1000-pixel slider at 30% of Maximum gives an offset of 300. A Maximum of 0 gives
             // NaN.
             PinPopup.HorizontalOffset = VideoSlider.ActualWidth * (VideoSlider.Value / VideoSlider.Maximum);
-            PinPopup.OnUpdate += () => { setPinPopup(false); };
+            PinPopup.OnUpdate -= Popup_OnUpdate;
+            PinPopup.OnUpdate += Popup_OnUpdate;
 
             Point point = new Point(0.0, 0.0);
             PinPopup.PlacementRectangle = new Rect(point, new System.Windows.Size(0, 0));
             Canvas.SetTop(BottomArrow, gridPopupPin.ActualHeight);
+        }
+
+        private void Popup_OnUpdate()
+        {
+            setPinPopup(false);
         }
 
         private void ClosePinPopupButton_Click(object sender, RoutedEventArgs e)
@@ -962,9 +964,10 @@ namespace EvleVo
                     Calendar.CalendarContr.SelectedDate = item.PinTimeInUTC.Date;
                     Calendar.CalendarContr.DisplayDate = item.PinTimeInUTC.Date;
 
-                    // In multi-camera mode the pin jumps straight to its first channel. Otherwise
-                    // a channel picker opens instead.
-                    playAtTime(item.PinTimeInUTC, item.ChannelList.First().channel);
+                    // In multi-camera mode the pin jumps straight to its first channel, or the
+                    // current one when no channel had footage. Otherwise a channel picker opens
+                    // instead.
+                    playAtTime(item.PinTimeInUTC, item.ChannelList.FirstOrDefault()?.channel ?? FileTimeline.Channel);
                 }
                 else
                 {
@@ -1109,13 +1112,22 @@ namespace EvleVo
             folderSelect.InitialDirectory = @"::{20D04FE0-3AEA-1069-A2D8-08002B30309D}";
             if (folderSelect.ShowDialog() == Microsoft.WindowsAPICodePack.Dialogs.CommonFileDialogResult.Ok && !string.IsNullOrEmpty(folderSelect.FileName))
             {
-                this.Player.ExportBlackboxData(folderSelect.FileName);
+                try
+                {
+                    this.Player.ExportBlackboxData(folderSelect.FileName);
+                }
+                catch (Exception ex)
+                {
+                    Log("error exporting metadata " + ex.Message);
+                    notificationManager.Show(new NotificationContent { Title = "Error", Message = "Error exporting metadata", Type = NotificationType.Error });
+                    return;
+                }
 
                 // The sleep gives the metadata export a moment to write before the notification
                 // offers to open the folder.
                 System.Threading.Thread.Sleep(1000);
 
-                this.notificationManager.Show(new NotificationContent { Title = "Export Done", Message = "Files Exported", Type = NotificationType.Success }, onClick: () => System.Diagnostics.Process.Start("explorer.exe", System.IO.Path.GetDirectoryName(folderSelect.FileName)));
+                this.notificationManager.Show(new NotificationContent { Title = "Export Done", Message = "Files Exported", Type = NotificationType.Success }, onClick: () => System.Diagnostics.Process.Start("explorer.exe", folderSelect.FileName));
                 ExportPopup.IsOpen = false;
                 overlay.Visibility = Visibility.Collapsed;
             }
@@ -1297,7 +1309,7 @@ namespace EvleVo
             // 1-based channel, then start and end as HHmmss in the selected zone with the zone
             // abbreviation, then the chunk start as yyyyMMddHHmmss followed by "GMT". For example,
             // "trip_channel2_start093000EST_end094000EST_20240101143000GMT.mp4".
-            return string.Format("{0}_channel{1}_start{2}{4}_end{3}{4}_{5}.mp4", fileInfo.Name.Substring(0, fileInfo.Name.Length - 4), videoChunk.channelNumber + 1, Utils.ToSpecificTimeZone(videoChunk.start, selectedTimezone).ToString("HHmmss"), Utils.ToSpecificTimeZone(videoChunk.end, selectedTimezone).ToString("HHmmss"), currentTimeZone.Id == "UTC" ? "UTC" : Utils.GetTzAbbreviation(currentTimeZone, segment.start), videoChunk.start.ToString("yyyyMMddHHmmss") + "GMT");
+            return string.Format("{0}_channel{1}_start{2}{4}_end{3}{4}_{5}.mp4", fileInfo.Name.Substring(0, fileInfo.Name.Length - 4), videoChunk.channelNumber + 1, Utils.ToSpecificTimeZone(videoChunk.start, selectedTimezone).ToString("HHmmss"), Utils.ToSpecificTimeZone(videoChunk.end, selectedTimezone).ToString("HHmmss"), selectedTimezone.Id == "UTC" ? "UTC" : Utils.GetTzAbbreviation(selectedTimezone, segment.start), videoChunk.start.ToString("yyyyMMddHHmmss") + "GMT");
         }
 
         private void Export_ShowNoFilesNotification()
@@ -1713,7 +1725,9 @@ namespace EvleVo
 
         private void VideoSlider_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            double newValue = VideoSlider.Value;
+            // The slider has not moved yet, so the value is read from the point clicked.
+            var track = (Track)VideoSlider.Template.FindName("PART_Track", VideoSlider);
+            double newValue = track.ValueFromPoint(e.GetPosition(track));
             newValue = Math.Max(Math.Min(newValue, VideoSlider.Maximum), VideoSlider.Minimum);
             playAtVideoSliderValue(newValue);
 
@@ -1922,7 +1936,8 @@ namespace EvleVo
 
         private void SetMultiChannelPopupPosition()
         {
-            MultiChannelPopup.OnUpdate += () => { setPinPopup(false); };
+            MultiChannelPopup.OnUpdate -= Popup_OnUpdate;
+            MultiChannelPopup.OnUpdate += Popup_OnUpdate;
             Point point = new Point(0.0, 0.0);
             MultiChannelPopup.PlacementRectangle = new Rect(point, new System.Windows.Size(0, 0));
             Canvas.SetTop(videoScreen_multiCamSelection, gridMultiChannelPopupPin.ActualHeight);

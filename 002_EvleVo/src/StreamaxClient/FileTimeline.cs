@@ -241,9 +241,8 @@ namespace StreamaxClient {
 		protected override void OnPaint(PaintEventArgs e) {
 			base.OnPaint(e);
 
-			// Uses the clip rectangle as the full area, so a partial repaint lays the day out
-			// within that region only.
-			Rectangle totalRect = e.ClipRectangle;
+			// The whole control is the full area, also when only part of it is repainted.
+			Rectangle totalRect = ClientRectangle;
 			Graphics g = e.Graphics;
 
 			if(linkedTo != null) {
@@ -258,11 +257,11 @@ namespace StreamaxClient {
 				// Rectangles outside the window are clipped, which keeps fill sizes within the
 				// control.
 				gray.Intersect(totalRect);
-				g.FillRectangle(new SolidBrush(System.Drawing.Color.Gray), gray);
+				g.FillRectangle(Brushes.Gray, gray);
 			}
 
-			Brush fileBrush = new SolidBrush(ColorTranslator.FromHtml("#c4c4c4"));
-			Brush currentBrush = new SolidBrush(ColorTranslator.FromHtml("#EF603C"));
+			using Brush fileBrush = new SolidBrush(ColorTranslator.FromHtml("#c4c4c4"));
+			using Brush currentBrush = new SolidBrush(ColorTranslator.FromHtml("#EF603C"));
 			foreach (var file in GetSegmentsOnChannel()) {
 				var rect = GetFileRectangle(file, totalRect);
 				rect.Intersect(totalRect);
@@ -564,10 +563,9 @@ namespace StreamaxClient {
 		/// <param name="stop">Stop Time (DateTime)</param>
 		public List<FileSegment> GetSegmentsForTimeRange(DateTime start, DateTime stop) {
 			try {
-				// A range that crosses midnight queries both days. If the range spans more than
-				// two days, the days in between are not queried.
+				// A range that crosses midnight queries every day from the start's to the stop's.
 				if (start.Date != stop.Date) {
-					FileSegment[] startSegments = this.GetSegmentsForDate(start);
+					FileSegment[] startSegments = Enumerable.Range(0, (stop.Date - start.Date).Days).SelectMany(day => this.GetSegmentsForDate(start.AddDays(day))).ToArray();
 					FileSegment[] stopSegments = this.GetSegmentsForDate(stop);
 					List<FileSegment> startIntersecting = startSegments.Where(
 						(segment) => {
@@ -587,10 +585,9 @@ namespace StreamaxClient {
 						}
 					).ToList();
 
-					// A segment returned for both days appears twice, and Deduplicate can remove
-					// it.
+					// A segment returned for both days appears twice, and Deduplicate removes it.
 					startIntersecting.AddRange(stopIntersecting);
-					return startIntersecting;
+					return Deduplicate(startIntersecting.ToArray()).ToList();
 				}
 				else {
 					return GetSegmentsForDate(start).Where(
@@ -605,9 +602,8 @@ namespace StreamaxClient {
 				//threw exception if stopsegment not exists
 			}
 			catch (Exception e) {
-				// Any failure, including a missing day, returns null rather than an empty list, so
-				// callers that read the result directly can throw.
-				return null;
+				// Any failure, including a missing day, returns an empty list.
+				return new List<FileSegment>();
 			}
 		}
 

@@ -429,6 +429,7 @@ namespace StreamaxClient
                     // buffer yields "", which leaves the response null.
                     responseJson = Marshal.PtrToStringAnsi((IntPtr)responsePtr);
                 }
+                Marshal.FreeHGlobal((IntPtr)cmdAnsi);
             }
 
             if (printJSON)
@@ -438,6 +439,13 @@ namespace StreamaxClient
                 Debug.WriteLine("pulRet: " + int32ptr.ToString());
             }
 
+
+            // A non-zero return value is the API's error code; inside SendJSONCommandFunc the
+            // exception goes to onFail.
+            if (rv != 0)
+            {
+                throw new ApplicationException("Command " + key + " failed with error code " + rv);
+            }
 
             JObject response = null;
             if (responseJson != "")

@@ -152,9 +152,13 @@ namespace StreamaxClient.VideoConverter
 				return fps;
 
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
-				return fps;
+				// What was parsed before the failure is still written, and the caller sees the
+				// failure.
+				WriteFrameToFile(VideoFileBuffer, numInVideoBuf, filename, true);
+				WriteFrameToFile(AudioFileBuffer, numInAudioBuf, filename, false);
+				throw;
 			}
 
 		}

@@ -77,9 +77,9 @@ namespace VideoAPI.Converter
                 var result = string.Empty;
                 var wordList = selectedTimezone.Id.Split(' ').ToList();
                 wordList.ForEach(i => result += i[0]);
-                // Daylight time is checked for the current moment in the Eastern zone only, not
-                // for the selected zone or for the recording time.
-                if (IsDaylightTime(DateTime.Now)) { 
+                // Daylight time is checked for the current moment in the selected zone, not for
+                // the recording time.
+                if (selectedTimezone.IsDaylightSavingTime(DateTime.Now)) { 
                     switch (result)
                     {
                         case "EST":

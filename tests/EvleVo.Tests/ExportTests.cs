@@ -29,7 +29,7 @@ namespace EvleVo.Tests
             player.GetSegmentsForDate(Day);
         }
 
-        private MOVExportManager Manager() => new MOVExportManager(player, new FileSegment(0, Start, End, ""), output, Name, AppDomain.CurrentDomain.BaseDirectory);
+        private MOVExportManager Manager(IPlayer from = null) => new MOVExportManager(from ?? player, new FileSegment(0, Start, End, ""), output, Name, AppDomain.CurrentDomain.BaseDirectory);
 
         private static string Probe(string file)
         {
@@ -97,7 +97,7 @@ namespace EvleVo.Tests
             File.WriteAllBytes(recording, File.ReadAllBytes(recording).Concat(new byte[] { 0, (byte)'3', (byte)'d', (byte)'c', 5, 0 }).ToArray());
             var cutPlayer = new N9MDisk(disk, DiskTypeEnum.FS4).GetPlayer();
             cutPlayer.GetSegmentsForDate(Day);
-            var manager = new MOVExportManager(cutPlayer, new FileSegment(0, Start, End, ""), output, Name, AppDomain.CurrentDomain.BaseDirectory);
+            var manager = Manager(cutPlayer);
 
             await Assert.ThrowsAsync<IndexOutOfRangeException>(() => manager.StartExportRaw(manager.FinalPath));
 

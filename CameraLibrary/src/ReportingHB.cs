@@ -19,7 +19,7 @@ namespace CameraLibrary
         Timer secondsTimer;
 
         string daemonServer = "";
-        int daemonPort = 00000;
+        int daemonPort = 0;
 
         int counter = 0;
 
@@ -39,8 +39,7 @@ namespace CameraLibrary
             daemonServer = destIP;
             daemonPort = destPort;
 
-            IPHostEntry host;
-            host = Dns.GetHostEntry(Dns.GetHostName());
+            IPHostEntry host = Dns.GetHostEntry(Dns.GetHostName());
             // ip stays null if the host has no IPv4 address, and the reports then carry an empty
             // field.
             foreach (IPAddress address in host.AddressList)
@@ -54,7 +53,7 @@ namespace CameraLibrary
 
             // The handler is attached after the timer is enabled; the first tick comes only after
             // one full interval, so no tick is missed.
-            secondsTimer = new Timer((timeSeconds * 1000));
+            secondsTimer = new Timer(timeSeconds * 1000);
             secondsTimer.Enabled = true;
             secondsTimer.Elapsed += new ElapsedEventHandler(secondsTimerTickHandler);
             #endregion

@@ -1,10 +1,7 @@
-using Dapper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Oracle.ManagedDataAccess.Client;
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Dynamic;
 using System.IO;
 using System.Net;
@@ -106,14 +103,14 @@ namespace CameraLibrary
         /// Works on a response already fetched, usually from GET_STREAM_LIST; it makes no request
         /// itself.
         /// </summary>
-        public bool CheckIfStreamExists(string jsonRresponse, string streamName)
+        public bool CheckIfStreamExists(string jsonResponse, string streamName)
         {
             try
             {
                 bool isExists = false;
                 // The response is expected to be the stream list JSON with a "streamFiles" array
                 // whose items carry an "id"; a different shape throws and is reported as false.
-                dynamic myObject = JsonConvert.DeserializeObject(jsonRresponse);
+                dynamic myObject = JsonConvert.DeserializeObject(jsonResponse);
                 foreach (var streamFile in myObject.streamFiles)
                 {
                     // Comparison is exact and case-sensitive, and a null streamName throws here,

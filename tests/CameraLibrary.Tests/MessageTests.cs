@@ -60,7 +60,7 @@ namespace CameraLibrary.Tests
 
             Assert.Equal(12, alarm.AlarmType);
             Assert.Equal(AlarmImportanceEnum.URGENT, alarm.AlarmImportance);
-            Assert.Equal("Overspeed", alarm.AlarmName1.TrimEnd('\0'));
+            Assert.Equal("Overspeed", alarm.AlarmName.TrimEnd('\0'));
             Assert.Equal(new DateTime(2024, 3, 15, 8, 30, 0), alarm.AlarmStart.Date);
             Assert.Equal(new DateTime(2024, 3, 15, 8, 31, 45), alarm.AlarmEnd.Date);
         }

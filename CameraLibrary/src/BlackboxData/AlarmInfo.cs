@@ -6,7 +6,7 @@ namespace CameraLibrary.BlackboxData {
     public class AlarmInfo {
         int alarmType;
         AlarmImportanceEnum alarmImportance;
-        String AlarmName;
+        String alarmName;
         DateInfo alarmStart;
         DateInfo alarmEnd;
 
@@ -18,7 +18,7 @@ namespace CameraLibrary.BlackboxData {
             AlarmType = dataInfoPart[7];
             AlarmImportance = (AlarmImportanceEnum)dataInfoPart[8];
             // The name is 16 bytes of UTF-8 at offset 10. Padding bytes are kept in the string.
-            AlarmName = Encoding.UTF8.GetString(dataInfoPart, 10, 16);
+            alarmName = Encoding.UTF8.GetString(dataInfoPart, 10, 16);
             // Start and end are each a 12-byte date block, at offsets 155 and 167.
             AlarmStart = new DateInfo(dataInfoPart.Skip(155).Take(12).ToArray());
             AlarmEnd = new DateInfo(dataInfoPart.Skip(167).Take(12).ToArray());
@@ -26,7 +26,7 @@ namespace CameraLibrary.BlackboxData {
 
         public int AlarmType { get => alarmType; set => alarmType = value; }
         public AlarmImportanceEnum AlarmImportance { get => alarmImportance; set => alarmImportance = value; }
-        public string AlarmName1 { get => AlarmName; set => AlarmName = value; }
+        public string AlarmName { get => alarmName; set => alarmName = value; }
         public DateInfo AlarmStart { get => alarmStart; set => alarmStart = value; }
         public DateInfo AlarmEnd { get => alarmEnd; set => alarmEnd = value; }
     }

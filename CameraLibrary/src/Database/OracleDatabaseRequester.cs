@@ -812,9 +812,7 @@ namespace CameraLibrary.Database
                         // be DateTime, or the cast throws.
                         if (names[i].Equals("dStart") || names[i].Equals("dStop"))
                         {
-                            DateTime parsing = (DateTime)(values[i]);
-                            var date = parsing.ToString("MM-dd-yyyy HH:mm:ss");
-                            paramater.Value = date;
+                            paramater.Value = ((DateTime)values[i]).ToString("MM-dd-yyyy HH:mm:ss");
                         }
                         else paramater.Value = values[i];
                     }

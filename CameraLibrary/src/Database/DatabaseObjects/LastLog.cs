@@ -2,7 +2,7 @@ using System;
 
 namespace CameraLibrary.Database.DatabaseObjects {
     public class LastLog {
-        private System.DateTime logdateUTC;
+        private DateTime logdateUTC;
         private int standalone;
 
         /// <summary>

@@ -7,10 +7,8 @@ using System.Windows.Forms;
 
 using Newtonsoft.Json.Linq;
 
-using StreamaxAPI = StreamaxClient.StreamaxAPI;
-
 namespace StreamaxClient {
-	//Timeline used to select from fileActual files. Implemented as a Control
+	//Timeline used to select from file files. Implemented as a Control
 	public class FileTimeline : Control {
 
 		/// <summary>
@@ -84,7 +82,7 @@ namespace StreamaxClient {
 		private FileSegment[] fileSegments = new FileSegment[0];
 
 		/// <summary>
-		/// The list of fileActual segments to display over a channel
+		/// The list of file segments to display over a channel
 		/// </summary>
 		public FileSegment[] FileSegments {
 			set {
@@ -133,7 +131,7 @@ namespace StreamaxClient {
 		private uint channel = 0;
 
 		/// <summary>
-		/// The channel to filter the specified fileActual segments by
+		/// The channel to filter the specified file segments by
 		/// </summary>
 		public uint Channel {
 			get { return channel; }
@@ -165,8 +163,8 @@ namespace StreamaxClient {
 		public override void Refresh() {
 			base.Refresh();
 			if(linkedTo != null) {
-                linkedTo?.Invalidate();
-                linkedTo?.Refresh();
+                linkedTo.Invalidate();
+                linkedTo.Refresh();
             }
 		}
 
@@ -187,7 +185,7 @@ namespace StreamaxClient {
 		}
 
 		/// <summary>
-		/// Get the rectangle to draw in for a fileActual with the specified start/end times
+		/// Get the rectangle to draw in for a file with the specified start/end times
 		/// </summary>
 		/// <param name="start"></param>
 		/// <param name="end"></param>
@@ -203,10 +201,10 @@ namespace StreamaxClient {
 
 
 		/// <summary>
-		/// Get the rectangle that a fileActual would be drawn in.
+		/// Get the rectangle that a file would be drawn in.
 		/// </summary>
 		/// <param name="fullWidth">The area of the control representing an entire day</param>
-		/// <param name="file">The fileActual</param>
+		/// <param name="file">The file</param>
 		/// <returns></returns>
 		private Rectangle GetFileRectangle(FileSegment file, Rectangle fullWidth) {
 			return GetRectangleForDates( file.start, file.end, fullWidth );
@@ -283,9 +281,7 @@ namespace StreamaxClient {
 				var rect = new Rectangle((int)currX, totalRect.Y, 2, totalRect.Height);
 				rect.Intersect(totalRect);
 
-				Brush currBrush = Brushes.Black;
-
-				g.FillRectangle(currBrush, rect);
+				g.FillRectangle(Brushes.Black, rect);
 			}
 
 		}
@@ -378,7 +374,7 @@ namespace StreamaxClient {
 		}
 
 		/// <summary>
-		/// Determines whether this fileActual segment contains the specified date
+		/// Determines whether this file segment contains the specified date
 		/// </summary>
 		/// <param name="otherDate">The date to compare to</param>
 		/// <returns></returns>
@@ -410,7 +406,7 @@ namespace StreamaxClient {
 
 
 		/// <summary>
-		/// Given a JSON Streamax fileActual response, turn it into a nicely parsed form
+		/// Given a JSON Streamax file response, turn it into a nicely parsed form
 		/// </summary>
 		/// <param name="responseObj">A JSON with the streamax filesearch response in RESPONSE</param>
 		/// <returns></returns>
@@ -429,7 +425,7 @@ namespace StreamaxClient {
 	}
 
 	/// <summary>
-	/// Wrapper class for C++ interface that provides fileActual playback (can handle CMS and DVR)
+	/// Wrapper class for C++ interface that provides file playback (can handle CMS and DVR)
 	/// </summary>
 	public abstract class IPlayer {
 		protected readonly UInt32 cbPtr;
@@ -463,7 +459,7 @@ namespace StreamaxClient {
 		public abstract FileSegment[] GetSegmentsForDate(DateTime dt);
 
 		/// <summary>
-		/// Get the list of CMS dates for which there is a dvr log (including the fileActual urls)
+		/// Get the list of CMS dates for which there is a dvr log (including the file urls)
 		/// </summary>
 		/// <returns></returns>
 		public abstract DateTime[] GetDates();
@@ -531,7 +527,7 @@ namespace StreamaxClient {
 		}
 
 		/// <summary>
-		/// Play the provided fileActual segment in the specified window
+		/// Play the provided file segment in the specified window
 		/// </summary>
 		/// <param name="fs">The file segment</param>
 		/// <param name="handle">The window to draw it in</param>
@@ -540,7 +536,7 @@ namespace StreamaxClient {
 		}
 
 		/// <summary>
-		/// Get the list of channels that have a fileActual segment which intersects the specified time
+		/// Get the list of channels that have a file segment which intersects the specified time
 		/// </summary>
 		/// <param name="start"></param>
 		/// <param name="stop"></param>

@@ -96,9 +96,9 @@ namespace StreamaxClient
             var openDiskObject = new JObject();
             openDiskObject.Add("COUNT", driveLetters.Length);
             openDiskObject.Add("DISK", JArray.FromObject(driveLetters));
-            // For an enum with no explicit values, GetHashCode gives the underlying integer, so
-            // FS4 is sent as 0 and FS5 as 1. Reordering the enum members changes the value sent.
-            openDiskObject.Add("DISKTYPE", diskType.GetHashCode());
+            // The enum's underlying integer is sent, so FS4 is sent as 0 and FS5 as 1. Reordering
+            // the enum members changes the value sent.
+            openDiskObject.Add("DISKTYPE", (int)diskType);
             return openDiskObject;
         }
 

@@ -1,7 +1,5 @@
 using System;
 using System.Buffers;
-using System.Collections.Concurrent;
-using System.ComponentModel.Design;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -76,46 +74,43 @@ namespace StreamaxClient.VideoConverter
 
 				int msgId = 0;
 
-
-				var newDownloadBuffer = streamBytes;
-
-				long patternIndex = SearchForDownloadPatternInMessages(newDownloadBuffer, 0);
-				int msgL = GetMessageLengthForDownloadVideo(newDownloadBuffer, patternIndex);
+				long patternIndex = SearchForDownloadPatternInMessages(streamBytes, 0);
+				int msgL = GetMessageLengthForDownloadVideo(streamBytes, patternIndex);
 
 				int progressIndex = 0;
-				while (patternIndex < newDownloadBuffer.Length)
+				while (patternIndex < streamBytes.Length)
 				{
 					progressIndex += 1;
 					if (progressIndex == 500)
 					{
 						progressIndex = 0;
-						onPercentage.Invoke(((double)patternIndex / newDownloadBuffer.Length));
+						onPercentage.Invoke((double)patternIndex / streamBytes.Length);
 					}
 
 					// A message longer than bufferLeeway could overflow the spare room, so
 					// processing stops and what has been buffered so far is written out.
-					if (msgL <= (bufferLeeway))
+					if (msgL <= bufferLeeway)
 					{
-						msgId = newDownloadBuffer[patternIndex + 1];
+						msgId = streamBytes[patternIndex + 1];
 
 						// The length check stops parsing before a message that would run past the
 						// end of the input.
-						if (patternIndex + msgL + newDownloadBuffer[patternIndex + 9] * 256 + newDownloadBuffer[patternIndex + 8] + 12 > newDownloadBuffer.Length)
+						if (patternIndex + msgL + streamBytes[patternIndex + 9] * 256 + streamBytes[patternIndex + 8] + 12 > streamBytes.Length)
 						{
 							break;
 						}
 
 						if (msgId == IFRAME)
 						{
-							patternIndex = processDownloadIFrame(newDownloadBuffer, patternIndex, msgL);
+							patternIndex = processDownloadIFrame(streamBytes, patternIndex, msgL);
 						}
 						else if (msgId == PFRAME)
 						{
-							patternIndex = processDownloadPFrame(newDownloadBuffer, patternIndex, msgL);
+							patternIndex = processDownloadPFrame(streamBytes, patternIndex, msgL);
 						}
 						else if (msgId == AFRAME)
 						{
-							patternIndex = processDownloadAFrame(newDownloadBuffer, patternIndex, msgL);
+							patternIndex = processDownloadAFrame(streamBytes, patternIndex, msgL);
 						}
 
 
@@ -136,10 +131,10 @@ namespace StreamaxClient.VideoConverter
 					}
 
 
-					patternIndex = SearchForDownloadPatternInMessages(newDownloadBuffer, patternIndex);
+					patternIndex = SearchForDownloadPatternInMessages(streamBytes, patternIndex);
 					if (patternIndex < 0)
 						break;
-					msgL = GetMessageLengthForDownloadVideo(newDownloadBuffer, patternIndex);
+					msgL = GetMessageLengthForDownloadVideo(streamBytes, patternIndex);
 					if (msgL <= 0)
 						break;
 
@@ -211,14 +206,12 @@ namespace StreamaxClient.VideoConverter
 		{
 			// The length is a 24-bit little-endian value at offsets 4 to 6, for example bytes 0x10
 			// 0x27 0x00 give 10000.
-			int length = fullMessage[index + 6] * 65536 + fullMessage[index + 5] * 256 + fullMessage[index + 4];
-			return length;
+			return fullMessage[index + 6] * 65536 + fullMessage[index + 5] * 256 + fullMessage[index + 4];
 		}
 
 		public static int GetFramesPerSecondFromVideoMessage(byte[] messageWithoutHeader, long index)
 		{
-			int framesPerSecond = messageWithoutHeader[index + 31];//20 + 11
-			return framesPerSecond;
+			return messageWithoutHeader[index + 31];//20 + 11
 		}
 
 		private void checkOrFlushBuffer(byte[] buffer, ref int numInBuffer, string fileName, bool isVideo)
@@ -232,11 +225,9 @@ namespace StreamaxClient.VideoConverter
 
 		private long processDownloadIFrame(byte[] newDownloadBuffer, long patternIndex, int msgL)
 		{
-			int currentIndex = 0;
-
 			// The payload starts after a 12 byte header plus the 16-bit little-endian extension
 			// length at offsets 8 and 9, for example 0x14 0x00 gives an offset of 32.
-			currentIndex = newDownloadBuffer[patternIndex + 9] * 256 + newDownloadBuffer[patternIndex + 8] + 12;
+			int currentIndex = newDownloadBuffer[patternIndex + 9] * 256 + newDownloadBuffer[patternIndex + 8] + 12;
 
 
 			//12: header length, next: offset 32 in ds response, 20 = 32 - 12
@@ -252,9 +243,7 @@ namespace StreamaxClient.VideoConverter
 
 		private long processDownloadPFrame(byte[] newDownloadBuffer, long patternIndex, int msgL)
 		{
-			int currentIndex = 0;
-
-			currentIndex = newDownloadBuffer[patternIndex + 9] * 256 + newDownloadBuffer[patternIndex + 8] + 12;
+			int currentIndex = newDownloadBuffer[patternIndex + 9] * 256 + newDownloadBuffer[patternIndex + 8] + 12;
 
 			// 000000016741 stands for P-VOP
 			Array.Copy(newDownloadBuffer, patternIndex + currentIndex, VideoFileBuffer, numInVideoBuf, msgL);
@@ -268,8 +257,7 @@ namespace StreamaxClient.VideoConverter
 			// Four bytes are taken off the audio length, and the 16 byte header is skipped, 4
 			// bytes more than for video frames.
 			msgL = msgL - 4;
-			int currentIndex = 0;
-			currentIndex = newDownloadBuffer[patternIndex + 9] * 256 + newDownloadBuffer[patternIndex + 8] + 16;
+			int currentIndex = newDownloadBuffer[patternIndex + 9] * 256 + newDownloadBuffer[patternIndex + 8] + 16;
 
 			Array.Copy(newDownloadBuffer, patternIndex + currentIndex, AudioFileBuffer, numInAudioBuf, msgL);
 			numInAudioBuf += msgL;
@@ -281,7 +269,7 @@ namespace StreamaxClient.VideoConverter
 		{
 			// The file is reopened for each flush, so the output is built up across flushes. A
 			// call with a count of zero still creates the file if it does not exist.
-			FileStream stream = new FileStream(fileName + (isVideo ? "v" : "a") + ".h264", FileMode.Append, System.IO.FileAccess.Write);
+			FileStream stream = new FileStream(fileName + (isVideo ? "v" : "a") + ".h264", FileMode.Append, FileAccess.Write);
 			BinaryWriter dataFile = new BinaryWriter(stream);
 			dataFile.Write(streamBytes, 0, numToWrite);
 			dataFile.Close();

@@ -10,7 +10,7 @@ namespace VideoAPI.Converter
     /// </summary>
     public class SubtitleSrtGenerator
     {
-        public bool GenerateTimeSubtitle(string Path, string tempFilename, DateTime startTime, DateTime endTime, int time_offset, TimeZoneInfo selectedTimezone)
+        public bool GenerateTimeSubtitle(string directory, string tempFilename, DateTime startTime, DateTime endTime, int time_offset, TimeZoneInfo selectedTimezone)
         {
             try
             {
@@ -20,22 +20,22 @@ namespace VideoAPI.Converter
                 var curLocalTime = new DateTime();
                 int subtitleNumber = 1;
                 DateTime curPlayTime = new DateTime();
-                if (!Directory.Exists(Path))
+                if (!Directory.Exists(directory))
                 {
-                    Directory.CreateDirectory(Path);
+                    Directory.CreateDirectory(directory);
                 }
                 // The file is opened in append mode below, so an old file with the same name is
                 // removed first to stop the new cues being added after the old ones.
-                if (File.Exists(Path + "\\" + tempFilename + ".srt"))
+                if (File.Exists(directory + "\\" + tempFilename + ".srt"))
                 {
-                    File.Delete(Path + "\\" + tempFilename + ".srt");
+                    File.Delete(directory + "\\" + tempFilename + ".srt");
                 }
                 string timezone = EvleVo.Utils.GetTzAbbreviation(selectedTimezone, startTime);
                 do
                 {
                     // The file is reopened and closed for every one-second cue, so each cue is on
                     // disk before the next one is written.
-                    using (FileStream fs = new FileStream(Path + "\\" + tempFilename + ".srt", FileMode.Append, FileAccess.Write))
+                    using (FileStream fs = new FileStream(directory + "\\" + tempFilename + ".srt", FileMode.Append, FileAccess.Write))
                     {
                         using (var sw = new StreamWriter(fs))
                         {
@@ -116,7 +116,7 @@ namespace VideoAPI.Converter
         public static bool IsDaylightTime(DateTime timeToCheck)
         {
             TimeZoneInfo tz = TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time");
-            System.DateTime convertedTime = System.TimeZoneInfo.ConvertTime(timeToCheck, tz);
+            DateTime convertedTime = TimeZoneInfo.ConvertTime(timeToCheck, tz);
             return tz.IsDaylightSavingTime(convertedTime);
         }
     }

@@ -58,17 +58,7 @@ namespace CameraLibrary
                     {
                         if (Queue.Count == 0) Waiting.Set();
                     }
-                    if (
-                        (
-                            ManualResetEvent.WaitAny(
-                                new System.Threading.WaitHandle[]
-                                {
-                                    HasNewItems,
-                                    Terminate
-                                }
-                            )
-                        ) == 1
-                    )
+                    if (WaitHandle.WaitAny(new WaitHandle[] { HasNewItems, Terminate }) == 1)
                     {
                         break;
                     }

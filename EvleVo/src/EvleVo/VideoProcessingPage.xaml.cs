@@ -45,7 +45,7 @@ namespace EvleVo
         private bool pinButtonClicked;
         private bool isVideoPlaying;
         private List<Pin> pinList;
-        private uint[] number_of_channels_listuint;
+        private uint[] channels_to_display;
         private uint[] channelPlacing;
         private bool channelOverriten;
         public DateTime start_time;
@@ -154,10 +154,10 @@ namespace EvleVo
                 for (int l = 0; l < 6; l++)
                 {
                     String cam_name = "videoWindow" + (l + 1).ToString();
-                    WindowsFormsHost x = ((WindowsFormsHost)FindName(cam_name));
-                    x.Child = new Panel();
-                    x.Child.Name = "windowPanel" + (l + 1).ToString();
-                    x.Child.MouseDown += CamClick_MouseDown; ;
+                    WindowsFormsHost host = (WindowsFormsHost)FindName(cam_name);
+                    host.Child = new Panel();
+                    host.Child.Name = "windowPanel" + (l + 1).ToString();
+                    host.Child.MouseDown += CamClick_MouseDown;
                 }
             }
             if (availableDates.Count() > 0)
@@ -269,8 +269,8 @@ namespace EvleVo
             var fullDayFromStart = Utils.ToSpecificTimeZone(Calendar.CalendarContr.SelectedDate.GetValueOrDefault().AddDays(1).AddSeconds(-1), selectedTimezone, true);
             // After the user picks channels in the popup, channelOverriten keeps that choice
             // instead of reloading the day's channels. At most six channels are kept.
-            if (!channelOverriten) number_of_channels_listuint = Player.getAvailableChannelsForTimeRange(selectedDate, fullDayFromStart).ToArray();
-            if (number_of_channels_listuint.Length > 6) number_of_channels_listuint = number_of_channels_listuint.Take(6).ToArray();
+            if (!channelOverriten) channels_to_display = Player.getAvailableChannelsForTimeRange(selectedDate, fullDayFromStart).ToArray();
+            if (channels_to_display.Length > 6) channels_to_display = channels_to_display.Take(6).ToArray();
         }
 
         private void TimeZoneToggle_Checked(object sender, RoutedEventArgs e)
@@ -296,29 +296,29 @@ namespace EvleVo
 
             for (var i = 0; i < 24; i++)
             {
-                Border mybd = (Border)timeLineGrid.Children[i];
+                Border hourBorder = (Border)timeLineGrid.Children[i];
 
                 if (secondDateTime.Date != firstDateTime.Date)
                 {
-                    mybd.Style = Resources["BorderTimeLineOrange"] as Style;
+                    hourBorder.Style = Resources["BorderTimeLineOrange"] as Style;
                 }
                 else if (firstDateTime.ToString("tt") == "AM")
                 {
-                    mybd.Style = Resources["BorderTimeLineGray"] as Style;
+                    hourBorder.Style = Resources["BorderTimeLineGray"] as Style;
                 }
                 else if (firstDateTime.ToString("tt") == "PM")
                 {
-                    mybd.Style = Resources["BorderTimeLineWhite"] as Style;
+                    hourBorder.Style = Resources["BorderTimeLineWhite"] as Style;
                 }
 
-                TextBlock bd_children = (TextBlock)mybd.Child;
+                TextBlock hourText = (TextBlock)hourBorder.Child;
 
 
                 var twelveHourValue = firstDateTime.Hour % 12;
-                if (twelveHourValue == 0) { bd_children.Text = "12"; } else { bd_children.Text = twelveHourValue.ToString(); }
+                if (twelveHourValue == 0) { hourText.Text = "12"; } else { hourText.Text = twelveHourValue.ToString(); }
                 // An AM or PM suffix is added after 11 and in the last cell, so both halves of the
                 // day are labelled.
-                if (twelveHourValue == 11 || i == 23) bd_children.Text += Environment.NewLine + firstDateTime.ToString("tt");
+                if (twelveHourValue == 11 || i == 23) hourText.Text += Environment.NewLine + firstDateTime.ToString("tt");
                 firstDateTime = firstDateTime.AddHours(1);
             }
         }
@@ -382,51 +382,36 @@ namespace EvleVo
             {
                 if (currentlyPlayedSegments == null) return;
                 List<FileSegment> segments = currentlyPlayedSegments.OrderBy((segment) => segment.start).ToList();
-                List<uint> list = number_of_channels_listuint.ToList();
+                List<uint> list = channels_to_display.ToList();
                 System.Diagnostics.Debug.WriteLine(string.Join(",",list));
                 List<uint> camerasWithFootage = new List<uint>();
 
-                var enumerator = new List<uint> { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15 }.GetEnumerator();
-
-                for (int i = 0; i < 16; ++i)
+                for (uint item = 0; item < 16; ++item)
                 {
-                    enumerator.MoveNext();
-                    var item = enumerator.Current;
                     // A camera counts as having footage when a segment of its channel contains the
                     // current timeline time. With no current time, the value used is one second
                     // after DateTime.MinValue.
                     if (segments.Any((x) => x.channelNumber == item && x.contains(fileTimeline.CurrentTime.GetValueOrDefault(new DateTime().AddSeconds(1))))) camerasWithFootage.Add(item);
                 }
 
-                var myList = new List<uint>();
-
                 int chnPlacingIter = 0;
                 int channelIterCheck = 0;
-                myList.Add(0);
-                myList.Add(1);
-                myList.Add(2);
-                myList.Add(3);
-                myList.Add(4);
-                myList.Add(5);
                 // The screens are filled in channelPlacing order. A screen is shown for each
                 // selected channel, in order, that has footage now. Screens left over are
                 // collapsed below.
-                myList.ForEach((chn) => //Find out to which screen put the camera, if there is footage for that time put it on.
-                    {
+                for (int screen = 0; screen < 6; screen++) //Find out to which screen put the camera, if there is footage for that time put it on.
+                {
+                    if (channelPlacing.Count() > chnPlacingIter) {
+                        Border cam = (Border)FindName("Cam" + channelPlacing[chnPlacingIter].ToString());
+                        if (channelIterCheck < list.Count && camerasWithFootage.Contains(list[channelIterCheck]))
+                        {
+                            cam.Visibility = Visibility.Visible;
 
-                        if (channelPlacing.Count() > chnPlacingIter) {
-                            Border cam = (Border)FindName("Cam" + channelPlacing[chnPlacingIter].ToString());
-                            if (channelIterCheck < list.Count && camerasWithFootage.Contains(list[channelIterCheck]))
-                            {
-                                cam.Visibility = Visibility.Visible;
-
-                                chnPlacingIter++;
-                            }
+                            chnPlacingIter++;
                         }
-                        channelIterCheck++;
-
-
-                    });
+                    }
+                    channelIterCheck++;
+                }
 
 
 
@@ -444,14 +429,14 @@ namespace EvleVo
 
         private void RefreshVideoScreens()
         {
-            ColapseAllVideoScreens();
+            CollapseAllVideoScreens();
             for (int i = 0; i < 6; i++)
             {
                 ((Border)this.FindName("Cam" + i.ToString())).Visibility = Visibility.Visible;
             }
         }
 
-        private void ColapseAllVideoScreens()
+        private void CollapseAllVideoScreens()
         {
             for (int i = 0; i < 6; i++)
             {
@@ -480,9 +465,7 @@ namespace EvleVo
             {
                 this.Dispatcher.Invoke(() =>
                 {
-                    var tst = (vid.End - vid.Start);
-                    TimeEndText.Text = tst.ToString("hh\\:mm\\:ss");
-                    return tst;
+                    TimeEndText.Text = (vid.End - vid.Start).ToString("hh\\:mm\\:ss");
                 });
             }
         }
@@ -545,18 +528,18 @@ namespace EvleVo
                                 // footage between 1 and 10 seconds after the time are started. The
                                 // window handles are still sized for all selected channels.
                                 List<uint> channelsAvailable = Player.getAvailableChannelsForTimeRange(time.AddSeconds(1), time.AddSeconds(10));
-                                var number_of_channels_listuint_tmp = new List<uint>();
-                                number_of_channels_listuint.ToList().ForEach((item) => { if (channelsAvailable.Contains(item)) number_of_channels_listuint_tmp.Add(item); });
+                                var channels_with_footage = new List<uint>();
+                                channels_to_display.ToList().ForEach((item) => { if (channelsAvailable.Contains(item)) channels_with_footage.Add(item); });
                                 // Playback starts one second after the requested time. Pins and
                                 // selections made at the start of a file land inside footage this
                                 // way.
-                                player.PlayStart(number_of_channels_listuint_tmp.ToArray(), time.AddSeconds(1), Give_array_of_channels(number_of_channels_listuint.Length));
-                                Log("Select video time " + segment.ToString() + " channels " + string.Join(" ", this.number_of_channels_listuint));
+                                player.PlayStart(channels_with_footage.ToArray(), time.AddSeconds(1), Give_array_of_windows(channels_to_display.Length));
+                                Log("Select video time " + segment.ToString() + " channels " + string.Join(" ", this.channels_to_display));
                             }
                             else
                             {
                                 uint[] array_with_1_cam = new uint[1] { channel };
-                                player.PlayStart(array_with_1_cam, time.AddSeconds(1), Give_array_of_channels(1));
+                                player.PlayStart(array_with_1_cam, time.AddSeconds(1), Give_array_of_windows(1));
                                 Log("Select video time " + segment.ToString() + " channels " + string.Join(" ", array_with_1_cam));
                             }
                             playing = true;
@@ -587,7 +570,7 @@ namespace EvleVo
             }
         }
 
-        private IntPtr[] Give_array_of_channels(int numbers_of_chanels)
+        private IntPtr[] Give_array_of_windows(int numbers_of_chanels)
         {
             array_of_windows = new IntPtr[numbers_of_chanels];
             // The handles are returned in the same screen order as the matching layout case in
@@ -734,7 +717,7 @@ namespace EvleVo
                 FileTimeline.Invalidate();
 
 
-                this.FileTimeline.Channel = Convert.ToUInt32(selectedChannel);
+                this.FileTimeline.Channel = selectedChannel;
 
                 segments.ToList().ForEach((x) => //Load videos for channel and day
                 {
@@ -755,7 +738,7 @@ namespace EvleVo
                 var start = Utils.ToSpecificTimeZone(Calendar.CalendarContr.SelectedDate, selectedTimezone, true);
                 var end = Utils.ToSpecificTimeZone(Calendar.CalendarContr.SelectedDate.GetValueOrDefault().AddDays(1).AddSeconds(-1), selectedTimezone, true);
                 currentlyPlayedSegments = Player.GetSegmentsForTimeRange(start, end);
-                if (allCamerasOnScreen) Checkstate(number_of_channels_listuint);
+                if (allCamerasOnScreen) Checkstate(channels_to_display);
                 else
                 {
                     setting_state_array = new uint[] { 1 };
@@ -1250,12 +1233,8 @@ namespace EvleVo
 
 
             Log("exporting " + fileInfo.Directory + " " + filename);
-            // The iterator is copied into a local so that the queued lambda captures this
-            // segment's index rather than a value that changes later.
-            var itNow = iterator;
-
             Debug.WriteLine(constrainedStart.ToString() + " " + constrainedEnd.ToString());
-            await taskQueue.Enqueue(() => StartExportingSegment(manager, itNow, constrainedStart, constrainedEnd, addSubtitles, exportMode));
+            await taskQueue.Enqueue(() => StartExportingSegment(manager, iterator, constrainedStart, constrainedEnd, addSubtitles, exportMode));
         }
 
         private void Export_FinishExportingProcess(string filePath)
@@ -1374,8 +1353,6 @@ namespace EvleVo
         {
             if (currentTimeZone != TimeZoneInfo.Utc)
             {
-                var timeZoneName = currentTimeZone.Id;
-                var dateString = ExportCalendar.Text;
                 start = StartExportTimeUpDown.Value.Value;
                 end = EndExportTimeUpDown.Value.Value;
             }
@@ -1447,7 +1424,7 @@ namespace EvleVo
 
             // This is reached after success and after failure alike. Once the bar hits Maximum the
             // popup closes even if some segments failed.
-            progressBar.Dispatcher.Invoke((Action)(() => updateProgressBar()));
+            progressBar.Dispatcher.Invoke(() => updateProgressBar());
         }
 
         private async Task StartExporting_Mp4(MOVExportManager manager, DateTime start, DateTime end, bool addSubtitles)
@@ -1467,11 +1444,10 @@ namespace EvleVo
                 // writing files before the next step reads them.
                 Thread.Sleep(1000);
                 player.convertToMP4(manager.TempPath, manager.TempPath, manager.FinalFileName);
-                string loc = Path.Combine("record");
                 // When no "record" folder exists under the temp path, "_sub" is appended to the
                 // final name before the subtitles step locates the video. A later change to the
                 // converter's output layout changes which name is used.
-                if (!Directory.Exists(manager.TempPath + loc))
+                if (!Directory.Exists(manager.TempPath + "record"))
                 {
                     manager.FinalFileName += "_sub";
                 }
@@ -1686,28 +1662,28 @@ namespace EvleVo
 
         public static void GetPathFileSelect(FileTypeEnum fileType, Action<String> onSuccess, Action onFailure)
         {
-            System.Windows.Forms.SaveFileDialog can = new System.Windows.Forms.SaveFileDialog();
-            can.AddExtension = true;
+            System.Windows.Forms.SaveFileDialog dialog = new System.Windows.Forms.SaveFileDialog();
+            dialog.AddExtension = true;
             switch (fileType)
             {
                 case FileTypeEnum.VIDEO:
-                    can.DefaultExt = "mp4";
-                    can.Filter = "Video File (.mp4)|*.mp4";
+                    dialog.DefaultExt = "mp4";
+                    dialog.Filter = "Video File (.mp4)|*.mp4";
                     break;
                 case FileTypeEnum.LOG:
-                    can.DefaultExt = "log";
-                    can.Filter = "Log File (.log)|*.log";
+                    dialog.DefaultExt = "log";
+                    dialog.Filter = "Log File (.log)|*.log";
                     break;
                 default:
                     break;
             }
 
-            can.InitialDirectory = @"::{20D04FE0-3AEA-1069-A2D8-08002B30309D}";
-            if (can.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            dialog.InitialDirectory = @"::{20D04FE0-3AEA-1069-A2D8-08002B30309D}";
+            if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 if (onSuccess != null)
                 {
-                    onSuccess(can.FileName);
+                    onSuccess(dialog.FileName);
                 }
             }
             else
@@ -1768,10 +1744,10 @@ namespace EvleVo
             // break this parse.
             uint panel_number = uint.Parse(camPanel.Name.Split('l')[1]);
             // channelPlacing holds screen numbers, which are 1-based, and
-            // number_of_channels_listuint holds channels in the same order. So the position of the
+            // channels_to_display holds channels in the same order. So the position of the
             // clicked panel in channelPlacing selects the channel shown there. A panel that is not
             // in the current layout gives IndexOf -1 and throws.
-            uint picked_cam = number_of_channels_listuint[this.channelPlacing.ToList().IndexOf(panel_number)];
+            uint picked_cam = channels_to_display[this.channelPlacing.ToList().IndexOf(panel_number)];
             Spread_cam_view_to_fullscreen(picked_cam);
 
         }
@@ -1805,7 +1781,7 @@ namespace EvleVo
             videoScreen_multiCamDeselected.Visibility = Visibility.Hidden;
 
             allCamerasOnScreen = true;
-            Checkstate(number_of_channels_listuint);
+            Checkstate(channels_to_display);
             playAtTime(currentVideo.Start.AddSeconds(GetCurrentVideoTime().TotalSeconds), currentVideo.Channel);
         }
 
@@ -1832,11 +1808,11 @@ namespace EvleVo
 
         }
 
-        private void Checkstate(uint[] number_of_channels_listuint)
+        private void Checkstate(uint[] channels)
         {
             // The grid layout and the screen order are chosen from the channel count. Counts above
             // 6 use the six-screen layout.
-            number_of_fields = number_of_channels_listuint.Length;
+            number_of_fields = channels.Length;
             SelectChannelsForSelectedCamsPopup();
             switch (number_of_fields)
             {
@@ -1876,7 +1852,7 @@ namespace EvleVo
                     Column10.Width = new GridLength(1, GridUnitType.Star);
                     Column11.Width = new GridLength(1, GridUnitType.Star);
                     Column12.Width = new GridLength(0, GridUnitType.Star);
-                    // The order here must match Give_array_of_channels(4). Both skip screen 3 so
+                    // The order here must match Give_array_of_windows(4). Both skip screen 3 so
                     // that the window handles passed to the player line up with the visible Cam
                     // borders.
                     channelPlacing = new uint[4] { 1, 2, 4, 5 };
@@ -1968,7 +1944,7 @@ namespace EvleVo
                 ((System.Windows.Controls.CheckBox)FindName("selectedCam1")).IsChecked = true;
                 tmp.Add(0);
             }
-            this.number_of_channels_listuint = tmp.ToArray();
+            this.channels_to_display = tmp.ToArray();
             this.selectedCam_count.Text = "Select up to 6 channels";
             // More than six checked channels turns the label red. Only the first six are played.
             if (i <= 6) selectedCam_count.Foreground = new SolidColorBrush(Colors.Black); else selectedCam_count.Foreground = new SolidColorBrush(Colors.Red);  //Change test color if selected for than 6 channels.
@@ -1985,7 +1961,7 @@ namespace EvleVo
                 try
                 {
                     System.Windows.Controls.CheckBox FoundChannel = (System.Windows.Controls.CheckBox)FindName("selectedCam" + (k + 1).ToString());
-                    if (number_of_channels_listuint.ToList().Contains((uint)k))
+                    if (channels_to_display.ToList().Contains((uint)k))
                     {
                         FoundChannel.IsChecked = true;
                         i++;
